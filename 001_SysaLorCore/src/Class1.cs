@@ -1,0 +1,9 @@
+namespace SysaLor.Core
+{
+    /// <summary>
+    /// Empty class with no members.
+    /// </summary>
+    public class Class1
+    {
+    }
+}

@@ -1,0 +1,55 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using SysaLor.Core.Services;
+
+namespace SysaLor.UI;
+
+/// <summary>
+/// Lógica de interacción para App.xaml
+/// </summary>
+public partial class App : System.Windows.Application
+{
+    private readonly IHost _host;
+    private bool _isSilentStart;
+
+    public App()
+    {
+        _host = Host.CreateDefaultBuilder()
+            .ConfigureServices((context, services) =>
+            {
+                services.AddSingleton<MainWindow>();
+                services.AddHostedService<BackupWorkerService>();
+            })
+            .Build();
+    }
+
+    protected override async void OnStartup(System.Windows.StartupEventArgs e)
+    {
+        // Detectar bandera silenciosa desde el inicio de Windows
+        _isSilentStart = System.Linq.Enumerable.Contains(e.Args, "--background");
+
+        // The host is started before the window is resolved, so the hosted backup worker runs even
+        // under --background, when no window is ever shown.
+        await _host.StartAsync();
+
+        var window = _host.Services.GetRequiredService<MainWindow>();
+        if (!_isSilentStart)
+        {
+            window.Show();
+        }
+
+        base.OnStartup(e);
+    }
+
+    protected override async void OnExit(System.Windows.ExitEventArgs e)
+    {
+        // Disposing the host after StopAsync; the 5-second limit caps how long exit waits for the
+        // backup worker to stop.
+        using (_host)
+        {
+            await _host.StopAsync(System.TimeSpan.FromSeconds(5));
+        }
+
+        base.OnExit(e);
+    }
+}
