@@ -77,8 +77,8 @@ namespace SysaLor.Core.Models
 
         public bool IsSqlDataFolder
         {
-            get => false;
-            set { if (_isSqlDataFolder) { _isSqlDataFolder = false; OnPropertyChanged(nameof(IsSqlDataFolder)); } }
+            get => _isSqlDataFolder;
+            set { if (_isSqlDataFolder != value) { _isSqlDataFolder = value; OnPropertyChanged(nameof(IsSqlDataFolder)); } }
         }
 
         public bool UploadToGoogleDrive
