@@ -11,7 +11,7 @@ public static class TestData
         string store = Path.Combine(AppContext.BaseDirectory, "GoogleDriveToken");
         Directory.CreateDirectory(store);
         File.WriteAllText(Path.Combine(store, "Google.Apis.Auth.OAuth2.Responses.TokenResponse-user"),
-            "{\"access_token\":\"caducado\",\"token_type\":\"Bearer\",\"expires_in\":3600,\"refresh_token\":\"refresh-de-prueba\",\"issued_utc\":\"2020-01-01T00:00:00Z\"}");
+            "{\"access_token\":\"caducado\",\"token_type\":\"Bearer\",\"expires_in\":3600,\"refresh_token\":\"refresh-de-prueba\"}");
     }
 
     public static string StandInData => Environment.GetEnvironmentVariable("STANDIN_DATA")
