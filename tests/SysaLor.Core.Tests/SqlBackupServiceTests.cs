@@ -22,18 +22,7 @@ public class SqlBackupServiceTests : IDisposable
 
     private static string Unique(string prefix) => prefix + "_" + Guid.NewGuid().ToString("N")[..8];
 
-    // .bak del sustituto: la base con sus archivos lógicos (rutas de otro servidor) y sus tablas.
-    private string WriteBak(string name, string tables)
-    {
-        string path = Path.Combine(_root, name + ".bak");
-        File.WriteAllText(path, $$"""
-            {"Format": "StandIn SQL backup 1", "Database": {"Name": "{{name}}",
-              "Files": [{"LogicalName": "{{name}}", "Type": "D", "PhysicalName": "C:\\Datos\\{{name}}.mdf"},
-                        {"LogicalName": "{{name}}_log", "Type": "L", "PhysicalName": "C:\\Datos\\{{name}}_log.ldf"}],
-              "Tables": {{tables}} } }
-            """);
-        return path;
-    }
+    private string WriteBak(string name, string tables) => TestData.WriteBak(_root, name, tables);
 
     private string Company(string guidDsl) => WriteBak(Unique("ctEmpresa"),
         $$"""{"Parametros": {"Columns": {"GuidDSL": "nvarchar"}, "Rows": [{"GuidDSL": "{{guidDsl}}"}] } }""");
