@@ -4,8 +4,9 @@ using Xunit;
 
 namespace SysaLor.Core.Tests;
 
-// Red sustituta (stubs/run): servicio de licencias, servidor de actualizaciones, schtasks.exe y xdg-open.
-public class NetworkStandInTests
+// ApiService, AutoUpdater y RegistryHelper sobre los sustitutos de stubs/run (licencias, actualizaciones,
+// schtasks.exe y xdg-open).
+public class ApiUpdaterAutoStartTests
 {
     const string Refusal = "Solicitud rechazada: el servicio de licencias no está disponible en este entorno de pruebas.";
 
