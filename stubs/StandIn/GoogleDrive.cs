@@ -79,11 +79,8 @@ public static class GoogleDrive
         app.MapDelete("/drive/v3/files/{id}", (string id) =>
         {
             var rel = StandInPaths.Rel(id);
-            var full = rel is null or "" ? null : StandInPaths.Full(root, rel);
-            if (full != null && Directory.Exists(full)) Directory.Delete(full, true);
-            else if (full != null && System.IO.File.Exists(full)) System.IO.File.Delete(full);
-            else return Error(404, "notFound", $"File not found: {id}.");
-            return Results.NoContent();
+            return rel is not (null or "") && StandInPaths.Delete(StandInPaths.Full(root, rel))
+                ? Results.NoContent() : Error(404, "notFound", $"File not found: {id}.");
         }).RequireHost(Host);
 
         // Subida reanudable de files.create: el POST da la dirección (Location) y los PUT traen los bytes.
@@ -92,17 +89,16 @@ public static class GoogleDrive
             if (uploadType != "resumable") return Error(400, "invalid", "Solo uploadType=resumable.");
             var (rel, error) = await Target(ctx, root);
             if (rel == null) return error!;
-            var id = Guid.NewGuid().ToString("N") + "." + StandInPaths.Id(rel);
+            var id = StandInPaths.NewUpload(rel);
             ctx.Response.Headers.Location = $"{ctx.Request.Scheme}://{ctx.Request.Host}/upload/drive/v3/files?uploadType=resumable&upload_id={id}";
             return Results.Ok();
         }).RequireHost(Host);
 
         app.MapPut("/upload/drive/v3/files", async (HttpContext ctx, string? upload_id) =>
         {
-            var dot = upload_id?.IndexOf('.') ?? -1;
-            var rel = dot > 0 && Regex.IsMatch(upload_id![..dot], "^[0-9a-f]{32}$") ? StandInPaths.Rel(upload_id[(dot + 1)..]) : null;
+            var rel = StandInPaths.UploadRel(upload_id, out var key);
             if (rel is null or "") return Error(404, "notFound", "Subida desconocida.");
-            var temp = Path.Combine(partial, upload_id![..dot]);
+            var temp = Path.Combine(partial, key);
             var range = new RequestHeaders(ctx.Request.Headers).ContentRange;
             await using (var fs = new FileStream(temp, FileMode.OpenOrCreate))
             {

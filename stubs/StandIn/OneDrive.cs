@@ -36,7 +36,7 @@ public static class OneDrive
                 if (rel == null) return Error(400, "invalidRequest", "Ruta no válida.");
                 if (upload && method == "POST" && rel != "")
                 {
-                    var session = Guid.NewGuid().ToString("N") + "." + StandInPaths.Id(rel);
+                    var session = StandInPaths.NewUpload(rel);
                     return Results.Json(new
                     {
                         uploadUrl = $"{ctx.Request.Scheme}://{ctx.Request.Host}/v1.0/standin-upload/{session}",
@@ -64,10 +64,7 @@ public static class OneDrive
                 return Results.Text(it.ToJsonString(), "application/json");
             if (parts.Length == 2 && method == "DELETE" && rel != "")
             {
-                if (Directory.Exists(full)) Directory.Delete(full, true);
-                else if (File.Exists(full)) File.Delete(full);
-                else return Error(404, "itemNotFound", "The resource could not be found.");
-                return Results.NoContent();
+                return StandInPaths.Delete(full) ? Results.NoContent() : Error(404, "itemNotFound", "The resource could not be found.");
             }
             return Error(parts.Length == 2 ? 404 : 400, "itemNotFound", "The resource could not be found.");
         }).RequireHost(Host);
@@ -75,11 +72,10 @@ public static class OneDrive
         // Los PUT de LargeFileUploadTask: cada trozo con Content-Range; los datos esperan en onedrive.partial.
         app.MapPut("/v1.0/standin-upload/{session}", async (HttpContext ctx, string session) =>
         {
-            var dot = session.IndexOf('.');
-            var rel = dot > 0 && Regex.IsMatch(session[..dot], "^[0-9a-f]{32}$") ? StandInPaths.Rel(session[(dot + 1)..]) : null;
+            var rel = StandInPaths.UploadRel(session, out var key);
             var range = new RequestHeaders(ctx.Request.Headers).ContentRange;
             if (rel == null) return Error(404, "itemNotFound", "Sesión de carga desconocida.");
-            var temp = Path.Combine(partial, session[..dot]);
+            var temp = Path.Combine(partial, key);
             long from = range?.From ?? 0, total;
             await using (var fs = new FileStream(temp, FileMode.OpenOrCreate))
             {
@@ -151,6 +147,25 @@ static class StandInPaths
     {
         var segs = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
         return segs.Any(s => s is "." or ".." || s.Contains(Path.DirectorySeparatorChar) || s.Contains('\0')) ? null : string.Join('/', segs);
+    }
+
+    // Una subida en curso: "<guid>.<id>"; el guid nombra sus datos parciales y el id dice dónde quedará.
+    public static string NewUpload(string rel) => Guid.NewGuid().ToString("N") + "." + Id(rel);
+
+    public static string? UploadRel(string? upload, out string key)
+    {
+        var dot = upload?.IndexOf('.') ?? -1;
+        key = dot > 0 ? upload![..dot] : "";
+        return dot > 0 && Regex.IsMatch(key, "^[0-9a-f]{32}$") ? Rel(upload![(dot + 1)..]) : null;
+    }
+
+    // Borra un archivo o una carpeta con su contenido; false si no existe.
+    public static bool Delete(string full)
+    {
+        if (Directory.Exists(full)) Directory.Delete(full, true);
+        else if (File.Exists(full)) File.Delete(full);
+        else return false;
+        return true;
     }
 
     public static string Join(string rel, string name) => rel == "" ? name : rel + "/" + name;
