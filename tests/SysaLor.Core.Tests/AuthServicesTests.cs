@@ -16,7 +16,7 @@ public class AuthServicesTests
     [Fact]
     public async Task GoogleDrive_CredencialSoloConTokenGuardado()
     {
-        string store = Path.Combine(AppContext.BaseDirectory, "GoogleDriveToken");
+        string store = TestData.GoogleTokenStore;
         if (Directory.Exists(store)) Directory.Delete(store, true);
         Assert.Null(await new GoogleDriveAuthService().GetCredentialAsync());
 

@@ -18,7 +18,7 @@ public class BackupWorkerTests : IDisposable
     public void Dispose()
     {
         Directory.Delete(_root, true);
-        string store = Path.Combine(AppContext.BaseDirectory, "GoogleDriveToken");
+        string store = TestData.GoogleTokenStore;
         if (Directory.Exists(store)) Directory.Delete(store, true);
     }
 

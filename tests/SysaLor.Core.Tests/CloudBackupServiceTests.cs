@@ -9,7 +9,7 @@ namespace SysaLor.Core.Tests;
 public class CloudBackupServiceTests
 {
     static readonly string[] Clouds = { "onedrive", "gdrive" };
-    static string TokenStore => Path.Combine(AppContext.BaseDirectory, "GoogleDriveToken");
+    static string TokenStore => TestData.GoogleTokenStore;
 
     // Progreso síncrono: los mensajes quedan en el orden en que llegan (OneDrive los da desde otro hilo).
     sealed class Messages : IProgress<string>

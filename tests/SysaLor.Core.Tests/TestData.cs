@@ -6,11 +6,12 @@ namespace SysaLor.Core.Tests;
 public static class TestData
 {
     // Deja el token de Google Drive como lo guarda una cuenta vinculada (FileDataStore, usuario "user").
+    public static readonly string GoogleTokenStore = Path.Combine(AppContext.BaseDirectory, "GoogleDriveToken");
+
     public static void LinkGoogleDrive()
     {
-        string store = Path.Combine(AppContext.BaseDirectory, "GoogleDriveToken");
-        Directory.CreateDirectory(store);
-        File.WriteAllText(Path.Combine(store, "Google.Apis.Auth.OAuth2.Responses.TokenResponse-user"),
+        Directory.CreateDirectory(GoogleTokenStore);
+        File.WriteAllText(Path.Combine(GoogleTokenStore, "Google.Apis.Auth.OAuth2.Responses.TokenResponse-user"),
             "{\"access_token\":\"caducado\",\"token_type\":\"Bearer\",\"expires_in\":3600,\"refresh_token\":\"refresh-de-prueba\"}");
     }
 

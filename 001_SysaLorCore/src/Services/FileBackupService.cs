@@ -85,11 +85,7 @@ namespace SysaLor.Core.Services
                     using var output = entry.Open();
                     input.CopyTo(output);
                 }
-                catch (IOException ex)
-                {
-                    LoggerService.LogError($"No se pudo leer el archivo {file}, se omite del respaldo", ex);
-                }
-                catch (UnauthorizedAccessException ex)
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                 {
                     LoggerService.LogError($"No se pudo leer el archivo {file}, se omite del respaldo", ex);
                 }

@@ -16,6 +16,8 @@ namespace SysaLor.Core.Services
     {
         private static readonly string LogFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs");
         private static readonly XmlSerializer Serializer = new XmlSerializer(typeof(LogEntry));
+        private static readonly XmlSerializerNamespaces NoNamespaces = new XmlSerializerNamespaces(new[] { XmlQualifiedName.Empty });
+        private static readonly XmlWriterSettings WriterSettings = new XmlWriterSettings { OmitXmlDeclaration = true, Encoding = new UTF8Encoding(false) };
         private static readonly object _lock = new object();
 
         public static void LogInfo(string message)
@@ -66,16 +68,13 @@ namespace SysaLor.Core.Services
             var entry = new LogEntry { Status = status, Description = description };
             try
             {
-                var namespaces = new XmlSerializerNamespaces();
-                namespaces.Add(string.Empty, string.Empty);
-                var settings = new XmlWriterSettings { OmitXmlDeclaration = true, Encoding = new UTF8Encoding(false) };
                 lock (_lock)
                 {
                     Directory.CreateDirectory(LogFolder);
                     using var stream = new FileStream(GetLogPath(DateTime.Now), FileMode.Append, FileAccess.Write, FileShare.Read);
-                    using (var writer = XmlWriter.Create(stream, settings))
+                    using (var writer = XmlWriter.Create(stream, WriterSettings))
                     {
-                        Serializer.Serialize(writer, entry, namespaces);
+                        Serializer.Serialize(writer, entry, NoNamespaces);
                     }
                     stream.WriteByte((byte)'\n');
                 }
