@@ -31,6 +31,19 @@ public class BackupWorkerTests : IDisposable
         return host;
     }
 
+    // Configuración con el respaldo de hoy pendiente y ya en hora.
+    private static AppConfig DueToday()
+    {
+        var config = ConfigManager.Load();
+        config.EnableSchedule = true;
+        config.ScheduleDays = "Lun,Mar,Mie,Jue,Vie,Sab,Dom";
+        config.ScheduleTime = "00:00";
+        config.LastBackupDate = string.Empty;
+        config.CurrentState = new DailyBackupState();
+        config.LastErrorCheckTime = DateTime.Now;
+        return config;
+    }
+
     private static async Task WaitForLog(string description, DateTime since)
     {
         for (int i = 0; i < 360; i++)
@@ -64,13 +77,7 @@ public class BackupWorkerTests : IDisposable
             Directory.CreateDirectory(Path.Combine(root, "2001", "01", "01"));
         TestData.LinkGoogleDrive();
 
-        var config = ConfigManager.Load();
-        config.EnableSchedule = true;
-        config.ScheduleDays = "Lun,Mar,Mie,Jue,Vie,Sab,Dom";
-        config.ScheduleTime = "00:00";
-        config.LastBackupDate = string.Empty;
-        config.CurrentState = new DailyBackupState();
-        config.LastErrorCheckTime = DateTime.Now;
+        var config = DueToday();
         config.UseWindowsAuthentication = false;
         config.SqlUsername = "sa";
         config.EncryptedSqlPassword = DpapiHelper.Encrypt(password);
@@ -115,6 +122,54 @@ public class BackupWorkerTests : IDisposable
         Assert.Equal(config.EmpresaEmail, mail!.To.Mailboxes.Single().Address);
         Assert.Contains(databases[1], mail.HtmlBody);
         Assert.Equal(DateTime.Now.ToString("yyyy-MM-dd"), ConfigManager.Load().LastBackupDate);
+    }
+
+    [Fact]
+    public async Task PasadaConCarpetaFaltante_NoDaLaSubidaPorHechaYSubeCadaZipConLaCarpetaQueLeToca()
+    {
+        string documents = Directory.CreateDirectory(Path.Combine(_root, "Documentos")).FullName;
+        File.WriteAllText(Path.Combine(documents, "factura.txt"), "factura");
+        string missing = Path.Combine(_root, "Faltante");
+
+        var config = DueToday();
+        config.SelectedSqlDatabases = new List<string>();
+        config.OneDriveLinkedAccount = "usuario@outlook.example";
+        // Una entrada sin ruta antes de las demás y una carpeta que aún no existe.
+        config.FolderBackups = new List<FolderBackupConfig>
+        {
+            new() { SourcePath = "" },
+            new() { SourcePath = documents, UploadToOneDrive = true },
+            new() { SourcePath = missing, UploadToOneDrive = true },
+        };
+        config.LocalBackupPath = Path.Combine(_root, "Respaldos");
+        config.EmpresaEmail = string.Empty;
+        ConfigManager.Save(config);
+
+        var started = DateTime.Now;
+        using (var host = StartWorker())
+        {
+            await WaitForLog("El respaldo automático tuvo errores de subida en carpetas. Se reintentará en el próximo ciclo.", started);
+            await host.StopAsync();
+        }
+        Assert.False(ConfigManager.Load().CurrentState.FoldersOneDriveUploadDone);
+
+        Directory.CreateDirectory(missing);
+        File.WriteAllText(Path.Combine(missing, "nomina.txt"), "nomina");
+        await Task.Delay(1000); // otro segundo: los ZIP llevan HHmmss en el nombre
+        started = DateTime.Now;
+        using (var host = StartWorker())
+        {
+            await WaitForLog("Respaldo programado finalizado al 100% exitosamente.", started);
+            await host.StopAsync();
+        }
+
+        var zips = ConfigManager.Load().CurrentState.LocalFolderZips;
+        Assert.Equal(3, zips.Count);
+        string cloud = Path.Combine(TestData.StandInData, "onedrive", "SysaLor_Backups",
+            DateTime.Now.ToString("yyyy"), DateTime.Now.ToString("MM"), DateTime.Now.ToString("dd"), "Carpetas");
+        foreach (var zip in zips.Skip(1))
+            Assert.True(File.Exists(Path.Combine(cloud, Path.GetFileName(zip))), zip);
+        Directory.Delete(cloud, true); // la otra pasada compara la carpeta del día completa
     }
 
     [Fact]

@@ -86,11 +86,18 @@ public class SqlBackupServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task RestoreDatabaseAsync_SinElBak_LanzaErrorAlRestaurar()
+    public async Task RestoreDatabaseAsync_SinElBakOConUnoDanado_LanzaErrorYLaBaseQuedaMultiUser()
     {
         var ex = await Assert.ThrowsAnyAsync<Exception>(
             () => _sql.RestoreDatabaseAsync(Path.Combine(_root, "no-existe.bak"), Unique("Nada")));
         Assert.StartsWith("Error al restaurar", ex.Message);
+
+        // Sobre una base existente, un .bak dañado falla después de SINGLE_USER: la base vuelve a MULTI_USER.
+        string name = await RestoredCompany();
+        string damaged = Path.Combine(_root, "danado.bak");
+        File.WriteAllText(damaged, "no es un respaldo");
+        await Assert.ThrowsAnyAsync<Exception>(() => _sql.RestoreDatabaseAsync(damaged, name));
+        Assert.Contains("\"Mode\": \"MULTI_USER\"", File.ReadAllText(Path.Combine(TestData.StandInData, "sql", name.ToLowerInvariant() + ".json")));
     }
 
     [Fact]

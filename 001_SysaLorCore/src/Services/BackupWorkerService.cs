@@ -266,7 +266,7 @@ namespace SysaLor.Core.Services
                                                         // each source folder its own stable catalog file
                                                         // name. The result is 32 hex characters after the
                                                         // dashes are removed.
-                                                        string hash = BitConverter.ToString(System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(folder.SourcePath))).Replace("-", "");
+                                                        string hash = BitConverter.ToString(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(folder.SourcePath))).Replace("-", "");
                                                         string catalogPath = System.IO.Path.Combine(config.LocalBackupPath, $"catalog_{hash}.json");
                                                         // HHmmss in the name keeps archives apart when the
                                                         // same folder is backed up again later on the same
@@ -290,6 +290,8 @@ namespace SysaLor.Core.Services
                                                         config.CurrentState.LocalFolderZips.Add(localZipFile);
                                                     }
                                                 }
+                                                else
+                                                    config.CurrentState.LocalFolderZips.Add("");
                                             }
                                             config.CurrentState.FoldersLocalBackupDone = true;
                                             SysaLor.Core.Helpers.ConfigManager.Save(config);
@@ -305,10 +307,10 @@ namespace SysaLor.Core.Services
                                         }
                                     }
 
-                                    // The upload steps still run on a pass where the local step
-                                    // just failed. They use whatever LocalFolderZips holds at that
-                                    // point.
-                                    if (!config.CurrentState.FoldersOneDriveUploadDone)
+                                    // The upload steps wait until the local step has finished, so
+                                    // a failed local step is not followed by uploads of a partial
+                                    // LocalFolderZips marked done.
+                                    if (config.CurrentState.FoldersLocalBackupDone && !config.CurrentState.FoldersOneDriveUploadDone)
                                     {
                                         bool allSuccess = true;
                                         var progress = new Progress<string>(msg => { LoggerService.LogInfo(msg); });
@@ -339,7 +341,7 @@ namespace SysaLor.Core.Services
                                         else hasErrors = true;
                                     }
 
-                                    if (!config.CurrentState.FoldersGoogleDriveUploadDone)
+                                    if (config.CurrentState.FoldersLocalBackupDone && !config.CurrentState.FoldersGoogleDriveUploadDone)
                                     {
                                         bool allSuccess = true;
                                         var progress = new Progress<string>(msg => { LoggerService.LogInfo(msg); });

@@ -43,7 +43,7 @@ namespace SysaLor.Core.Services
                 return false;
             }
 
-            var service = new DriveService(new Google.Apis.Services.BaseClientService.Initializer()
+            using var service = new DriveService(new Google.Apis.Services.BaseClientService.Initializer()
             {
                 HttpClientInitializer = credential,
                 ApplicationName = "SysaLor",
@@ -375,8 +375,9 @@ namespace SysaLor.Core.Services
                     }
                 }
             }
-            catch (ODataError)
+            catch (ODataError ex)
             {
+                Console.WriteLine($"[OneDrive] Error general en retención: {ex.Error?.Message ?? ex.Message}");
             }
             catch (Exception ex)
             {
@@ -392,7 +393,7 @@ namespace SysaLor.Core.Services
                 var credential = await googleAuth.GetCredentialAsync();
                 if (credential == null) return;
 
-                var service = new DriveService(new Google.Apis.Services.BaseClientService.Initializer()
+                using var service = new DriveService(new Google.Apis.Services.BaseClientService.Initializer()
                 {
                     HttpClientInitializer = credential,
                     ApplicationName = "SysaLor",

@@ -419,6 +419,18 @@ namespace SysaLor.Core.Services
             catch (Exception ex)
             {
                 LoggerService.LogError($"Error al restaurar base de datos {targetDatabaseName} desde {bakFilePath}", ex);
+                // Regresar a MULTI_USER la base que quedó en SINGLE_USER; si no existe, no hay nada que regresar.
+                try
+                {
+                    using (var conn = new SqlConnection(GetConnectionString("master")))
+                    using (var cmdMulti = new SqlCommand("DECLARE @sql NVARCHAR(MAX) = N'ALTER DATABASE ' + QUOTENAME(@dbName) + N' SET MULTI_USER;'; EXEC(@sql);", conn))
+                    {
+                        await conn.OpenAsync();
+                        cmdMulti.Parameters.AddWithValue("@dbName", targetDatabaseName);
+                        await cmdMulti.ExecuteNonQueryAsync();
+                    }
+                }
+                catch { }
                 throw new Exception("Error al restaurar: " + ex.Message, ex);
             }
         }
