@@ -14,6 +14,9 @@ namespace SysaLor.Core.Services
         private readonly string _user;
         private readonly string _password;
 
+        // Regresa una base a MULTI_USER: al terminar la restauración y cuando esta falla.
+        private const string SetMultiUserQuery = "DECLARE @sql NVARCHAR(MAX) = N'ALTER DATABASE ' + QUOTENAME(@dbName) + N' SET MULTI_USER;'; EXEC(@sql);";
+
         public SqlBackupService(string server, bool useWindowsAuth, string user, string password)
         {
             _server = server;
@@ -404,7 +407,7 @@ namespace SysaLor.Core.Services
                             await cmdRestore.ExecuteNonQueryAsync();
 
                             // 4. Regresar la base de datos a modo MULTI_USER
-                            string alterMulti = "DECLARE @sql NVARCHAR(MAX) = N'ALTER DATABASE ' + QUOTENAME(@dbName) + N' SET MULTI_USER;'; EXEC(@sql);";
+                            string alterMulti = SetMultiUserQuery;
                             using (var cmdMulti = new SqlCommand(alterMulti, conn))
                             {
                                 cmdMulti.Parameters.AddWithValue("@dbName", targetDatabaseName);
@@ -423,7 +426,7 @@ namespace SysaLor.Core.Services
                 try
                 {
                     using (var conn = new SqlConnection(GetConnectionString("master")))
-                    using (var cmdMulti = new SqlCommand("DECLARE @sql NVARCHAR(MAX) = N'ALTER DATABASE ' + QUOTENAME(@dbName) + N' SET MULTI_USER;'; EXEC(@sql);", conn))
+                    using (var cmdMulti = new SqlCommand(SetMultiUserQuery, conn))
                     {
                         await conn.OpenAsync();
                         cmdMulti.Parameters.AddWithValue("@dbName", targetDatabaseName);
