@@ -41,13 +41,13 @@ public partial class App : System.Windows.Application
         base.OnStartup(e);
     }
 
-    protected override async void OnExit(System.Windows.ExitEventArgs e)
+    protected override void OnExit(System.Windows.ExitEventArgs e)
     {
-        // Disposing the host after StopAsync; the 5-second limit caps how long exit waits for the
-        // backup worker to stop.
+        // Exit waits here for StopAsync, since the process ends once OnExit returns; the 5-second
+        // limit caps how long it waits for the backup worker to stop. The host is then disposed.
         using (_host)
         {
-            await _host.StopAsync(System.TimeSpan.FromSeconds(5));
+            _host.StopAsync(System.TimeSpan.FromSeconds(5)).GetAwaiter().GetResult();
         }
 
         base.OnExit(e);

@@ -122,6 +122,10 @@ public class SqlBackupServiceTests : IDisposable
         Assert.Equal($"document_{a}_metadata", companies[0].DB_DocumentsMetadata);
         Assert.Equal(@"C:\Compac\Empresas\ctUno", companies[0].CompanyPath);
         Assert.Equal("", companies[1].RFC);
+
+        // Si la consulta del directorio falla, el error llega a quien lista las empresas.
+        Assert.True(await _sql.RestoreDatabaseAsync(WriteBak("DB_Directory", "{}"), "DB_Directory"));
+        await Assert.ThrowsAnyAsync<Exception>(() => _sql.GetContpaqiCompaniesAsync());
     }
 
     [Fact]

@@ -152,6 +152,7 @@ namespace SysaLor.Core.Services
             catch (Exception ex)
             {
                 LoggerService.LogError("Error getting Contpaqi companies", ex);
+                throw;
             }
             return companies;
         }

@@ -83,6 +83,10 @@ public class ContpaqiRestoreViewModel : INotifyPropertyChanged
                 Companies.Add(new ContpaqiCompanyViewModel(c));
             }
         }
+        catch (Exception ex)
+        {
+            System.Windows.MessageBox.Show($"Error al leer las empresas de DB_Directory:\n{ex.Message}", "Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+        }
         finally
         {
             IsLoading = false;
