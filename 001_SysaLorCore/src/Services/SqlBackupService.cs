@@ -87,6 +87,7 @@ namespace SysaLor.Core.Services
             catch (Exception ex)
             {
                 Console.WriteLine("Error obteniendo bases de datos: " + ex.Message);
+                throw;
             }
             return databases;
         }

@@ -155,7 +155,11 @@ public class MainViewModel : INotifyPropertyChanged
     {
         var sql = CreateSqlService();
         string error = string.Empty;
-        var databases = await Task.Run(() => sql.TestConnection(out error) ? sql.GetAllDatabases() : null);
+        var databases = await Task.Run(() =>
+        {
+            try { return sql.TestConnection(out error) ? sql.GetAllDatabases() : null; }
+            catch (Exception ex) { error = "Error obteniendo bases de datos: " + ex.Message; return null; }
+        });
         if (databases == null)
         {
             MessageBox.Show(error, "Error de Conexión", MessageBoxButton.OK, MessageBoxImage.Error);
