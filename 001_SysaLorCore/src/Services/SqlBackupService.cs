@@ -297,10 +297,10 @@ namespace SysaLor.Core.Services
                         DECLARE @sql NVARCHAR(MAX) = N'ALTER DATABASE ' + QUOTENAME(@dbName) + N' SET SINGLE_USER WITH ROLLBACK IMMEDIATE;';
                         EXEC(@sql);
                     END";
-                    using (var cmdDrop = new SqlCommand(alterSingle, conn))
+                    using (var cmdSingle = new SqlCommand(alterSingle, conn))
                     {
-                        cmdDrop.Parameters.AddWithValue("@dbName", targetDatabaseName);
-                        await cmdDrop.ExecuteNonQueryAsync();
+                        cmdSingle.Parameters.AddWithValue("@dbName", targetDatabaseName);
+                        await cmdSingle.ExecuteNonQueryAsync();
 
                         // 2. Obtener las rutas por defecto de Datos y Logs del Servidor SQL dinámicamente
                         string defaultDataPath = "";
@@ -409,8 +409,7 @@ namespace SysaLor.Core.Services
                             await cmdRestore.ExecuteNonQueryAsync();
 
                             // 4. Regresar la base de datos a modo MULTI_USER
-                            string alterMulti = SetMultiUserQuery;
-                            using (var cmdMulti = new SqlCommand(alterMulti, conn))
+                            using (var cmdMulti = new SqlCommand(SetMultiUserQuery, conn))
                             {
                                 cmdMulti.Parameters.AddWithValue("@dbName", targetDatabaseName);
                                 await cmdMulti.ExecuteNonQueryAsync();
