@@ -47,10 +47,10 @@ namespace SysaLor.Core.Services
                         var todayString = now.ToString("yyyy-MM-dd");
                         // Two day spellings are built because ScheduleDays may hold Spanish
                         // abbreviations or English ones. On a Sunday this gives "Dom" and "Sun".
-                        var currentDayDom = new[] { "Dom", "Lun", "Mar", "Mie", "Jue", "Vie", "Sab" }[(int)now.DayOfWeek];
+                        var currentDayEs = new[] { "Dom", "Lun", "Mar", "Mie", "Jue", "Vie", "Sab" }[(int)now.DayOfWeek];
                         // DayOfWeek.ToString() is always the English enum name, so the first three
                         // letters give "Mon", "Tue" and so on, whatever the machine's culture.
-                        var currentDayFull = now.DayOfWeek.ToString().Substring(0, 3);
+                        var currentDayEn = now.DayOfWeek.ToString().Substring(0, 3);
 
                         if (TimeSpan.TryParse(config.ScheduleTime, out var scheduledTime))
                         {
@@ -61,8 +61,8 @@ namespace SysaLor.Core.Services
                             bool isTimeMet = currentTime >= scheduledTime;
 
                             // Check if today is a scheduled day and the time has been reached, and we haven't finished today's backup
-                            if ((config.ScheduleDays.Contains(currentDayDom, StringComparison.OrdinalIgnoreCase) || 
-                                 config.ScheduleDays.Contains(currentDayFull, StringComparison.OrdinalIgnoreCase)) && 
+                            if ((config.ScheduleDays.Contains(currentDayEs, StringComparison.OrdinalIgnoreCase) || 
+                                 config.ScheduleDays.Contains(currentDayEn, StringComparison.OrdinalIgnoreCase)) && 
                                 isTimeMet && config.LastBackupDate != todayString)
                             {
                                 _logger.LogInformation("Ejecutando respaldo programado para hoy ({Today}).", todayString);
