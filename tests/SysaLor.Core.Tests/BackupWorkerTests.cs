@@ -13,6 +13,9 @@ namespace SysaLor.Core.Tests;
 // El servicio espera un minuto entre pasadas: cada prueba lo detiene al terminar la pasada que espera.
 public class BackupWorkerTests : IDisposable
 {
+    private const string Finished = "Respaldo programado finalizado al 100% exitosamente.";
+    private const string FolderUploadErrors = "El respaldo automático tuvo errores de subida en carpetas. Se reintentará en el próximo ciclo.";
+
     private readonly string _root = Directory.CreateTempSubdirectory("sysalor_worker_").FullName;
 
     public void Dispose()
@@ -44,11 +47,15 @@ public class BackupWorkerTests : IDisposable
         return config;
     }
 
-    private static async Task WaitForLog(string description, DateTime since)
+    // La bitácora guarda la hora al segundo: se cuentan las entradas para no tomar la de una prueba anterior.
+    private static int LoggedCount(string description) =>
+        LoggerService.ReadLogs(DateTime.Today).Count(e => e.Description == description);
+
+    private static async Task WaitForLog(string description, int countBefore)
     {
         for (int i = 0; i < 360; i++)
         {
-            if (LoggerService.ReadLogs(DateTime.Today).Any(e => e.Description == description && DateTime.Parse(e.Date + " " + e.Time) >= since.AddSeconds(-1)))
+            if (LoggedCount(description) > countBefore)
                 return;
             await Task.Delay(250);
         }
@@ -96,10 +103,10 @@ public class BackupWorkerTests : IDisposable
         config.DetailedEmailReport = true;
         ConfigManager.Save(config);
 
-        var started = DateTime.Now;
+        int logged = LoggedCount(Finished);
         using (var host = StartWorker())
         {
-            await WaitForLog("Respaldo programado finalizado al 100% exitosamente.", started);
+            await WaitForLog(Finished, logged);
             await host.StopAsync();
         }
 
@@ -145,10 +152,10 @@ public class BackupWorkerTests : IDisposable
         config.EmpresaEmail = string.Empty;
         ConfigManager.Save(config);
 
-        var started = DateTime.Now;
+        int logged = LoggedCount(FolderUploadErrors);
         using (var host = StartWorker())
         {
-            await WaitForLog("El respaldo automático tuvo errores de subida en carpetas. Se reintentará en el próximo ciclo.", started);
+            await WaitForLog(FolderUploadErrors, logged);
             await host.StopAsync();
         }
         Assert.False(ConfigManager.Load().CurrentState.FoldersOneDriveUploadDone);
@@ -156,10 +163,10 @@ public class BackupWorkerTests : IDisposable
         Directory.CreateDirectory(missing);
         File.WriteAllText(Path.Combine(missing, "nomina.txt"), "nomina");
         await Task.Delay(1000); // otro segundo: los ZIP llevan HHmmss en el nombre
-        started = DateTime.Now;
+        logged = LoggedCount(Finished);
         using (var host = StartWorker())
         {
-            await WaitForLog("Respaldo programado finalizado al 100% exitosamente.", started);
+            await WaitForLog(Finished, logged);
             await host.StopAsync();
         }
 
